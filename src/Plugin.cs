@@ -70,7 +70,7 @@ namespace GearManners
             }
         }
 
-        private void OnDestroy() => _harmony?.UnpatchSelf();
+        private void OnDestroy() => _harmony?.UnpatchAll(Guid);
     }
 
     /// <summary>Live item, its local clone, and the post it returns to.</summary>
