@@ -58,11 +58,11 @@ namespace GearManners
 
                 if (head_up)
                 {
-                    // Lower the piece along character-up by a share of its blade length.
+                    // Lift the piece along character-up by a share of its blade length.
                     var half = length * Mathf.Abs(t.localScale.x);
                     // length is in the piece's own units, so the x scale converts it to joint
-                    // units. Example: length 0.4 at scale 1 gives a drop of 0.3.
-                    t.localPosition = -character_up * (half * HipHeadUpLift);
+                    // units. Example: length 0.4 at scale 1 gives a lift of 0.3.
+                    t.localPosition = character_up * (half * HipHeadUpLift);
                 }
             }
 
