@@ -133,7 +133,6 @@ public class ZNetView : MonoBehaviour
     private ZDO m_zdo;
 
     private void Awake() => m_zdo = new ZDO();
-    private void OnDestroy() => m_zdo = null;
     public bool IsValid() => m_zdo != null;
     public ZDO GetZDO() => m_zdo;
     public bool IsOwner() => m_owner;
@@ -339,7 +338,7 @@ public class InventoryElement : MonoBehaviour
 /// <summary>A grid of tiles, one per inventory slot, 70 units apart, row by row going down.</summary>
 public class InventoryGrid : MonoBehaviour
 {
-    public const float TileSpacing = 70f;
+    private const float TileSpacing = 70f;
     private readonly List<InventoryElement> m_elements = new List<InventoryElement>();
     private Inventory m_inventory;
 

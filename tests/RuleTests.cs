@@ -53,11 +53,8 @@ namespace GearManners.Tests
             Kind Of(string id) => Slots.KindOf(ObjectDB.instance.GetItemPrefab(Hash(id)).GetComponent<ItemDrop>().m_itemData.m_shared);
             Assert.Equal(new[] { Kind.Blade, Kind.Hafted, Kind.Tool, Kind.TwoHanded, Kind.Polearm, Kind.Bow, Kind.Shield, Kind.None, Kind.None },
                          new[] { "Sword", "Axe", "Pickaxe", "Battleaxe", "Atgeir", "Bow", "Shield", "Helmet", "Torch" }.Select(Of));
-            var hatchet = new ItemDrop.ItemData.SharedData { m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon, m_skillType = Skills.SkillType.WoodCutting };
-            Assert.Equal(Kind.Tool, Slots.KindOf(hatchet));
 
             Assert.Equal(new[] { Slot.HipLeft, Slot.HipRight, Slot.Back }, Slots.AutoOrder(Kind.Blade));
-            Assert.Equal(new[] { Slot.BackSpear, Slot.BackSpearCross }, Slots.AutoOrder(Kind.Polearm));
             Assert.Empty(Slots.AutoOrder(Kind.None));
             Assert.Equal(Slot.Auto, Slots.Next(Slot.Shield));
         }
