@@ -276,10 +276,12 @@ namespace GearManners.Example
             if (!InventoryGui.IsVisible()) throw new InvalidOperationException("open the inventory first");
             bool inContainer = ContainerOpen && _gui.ContainerGrid.GetInventory().GetAllItems().Any(i => i.m_dropPrefab.name == id);
             InventoryGrid grid = inContainer ? _gui.ContainerGrid : _gui.m_playerGrid;
-            Inventory inv = grid.GetInventory();
-            var item = ItemIn(inv, id);
-            Input.mousePosition = grid.transform.GetChild(item.m_gridPos.y * inv.GetWidth() + item.m_gridPos.x).position;
+            Input.mousePosition = Tile(grid, ItemIn(grid.GetInventory(), id)).position;
         }
+
+        // The grid's tiles are its children, row by row.
+        private static Transform Tile(InventoryGrid grid, ItemDrop.ItemData item) =>
+            grid.transform.GetChild(item.m_gridPos.y * grid.GetInventory().GetWidth() + item.m_gridPos.x);
 
         private bool ContainerOpen => _gui.ContainerGrid.gameObject.activeSelf;
 
@@ -344,10 +346,9 @@ namespace GearManners.Example
 
         private static void Badges(string label, InventoryGrid grid)
         {
-            var inv = grid.GetInventory();
-            var shown = inv.GetAllItems().Select(item =>
+            var shown = grid.GetInventory().GetAllItems().Select(item =>
             {
-                var badge = grid.transform.GetChild(item.m_gridPos.y * inv.GetWidth() + item.m_gridPos.x).Find("GearMannersBadge");
+                var badge = Tile(grid, item).Find("GearMannersBadge");
                 var text = badge != null && badge.gameObject.activeSelf ? badge.GetComponent<TMPro.TMP_Text>() : null;
                 return text == null ? null : $"{Name(item)} {text.text}";
             }).Where(s => s != null);
