@@ -111,7 +111,7 @@ namespace GearManners
 
             bool enabled = Settings.Enabled.Value;
             // With the mod off, the data is empty, so the next rebuild removes every piece.
-            string data = enabled ? zdo.GetString("GearManners.Items", "") : "";
+            string data = enabled ? zdo.GetString(LocalHolster.ItemsKey, "") : "";
 
             bool stale = false;
             // A piece whose GameObject was destroyed elsewhere forces a full rebuild.
@@ -127,14 +127,14 @@ namespace GearManners
                     Pose.ApplyOffsets(p, transform);
             }
 
-            bool helmetHidden = enabled && zdo.GetBool("GearManners.HelmetOff", false);
+            bool helmetHidden = enabled && zdo.GetBool(LocalHolster.HelmetKey, false);
             if (helmetHidden != HelmetHidden)
             {
                 HelmetHidden = helmetHidden;
                 Game.RefreshHelmet(_vis);
             }
 
-            bool wantHidden = enabled && zdo.GetBool("GearManners.Hide", false);
+            bool wantHidden = enabled && zdo.GetBool(LocalHolster.HideKey, false);
             if (wantHidden != _hidden)
             {
                 _hidden = wantHidden;
