@@ -131,8 +131,8 @@ namespace GearManners
             // Drawn and ready counts as combat when configured.
             if (Settings.HelmetWhileArmed.Value)
             {
-                var r = Game.RightItem.Invoke(h);
-                var l = Game.LeftItem.Invoke(h);
+                var r = Game.RightItem(h);
+                var l = Game.LeftItem(h);
                 if ((r != null && r.IsWeapon()) || (l != null && l.IsWeapon())) return true;
             }
 
@@ -146,8 +146,8 @@ namespace GearManners
             Inventory inv = p.GetInventory();
             if (inv == null) return "";
 
-            ItemDrop.ItemData right = Game.RightItem.Invoke(p);
-            ItemDrop.ItemData left = Game.LeftItem.Invoke(p);
+            ItemDrop.ItemData right = Game.RightItem(p);
+            ItemDrop.ItemData left = Game.LeftItem(p);
 
             // Items in hand, unmarked items, zero hashes and unholsterable kinds are left out.
             // Grid order (row, then column) decides who wins a contested slot.

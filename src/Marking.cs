@@ -108,7 +108,7 @@ namespace GearManners
 
         /// <summary>Right hand if anything's there, else left.</summary>
         private static ItemDrop.ItemData HandItem(Player p)
-            => Game.RightItem.Invoke(p) ?? Game.LeftItem.Invoke(p);
+            => Game.RightItem(p) ?? Game.LeftItem(p);
 
         private static ItemDrop.ItemData HoveredItem(out Inventory owner)
         {
@@ -127,7 +127,7 @@ namespace GearManners
             if (inv == null) return null;
 
             owner = inv;
-            var elements = Game.GridElements.Invoke(grid);
+            var elements = Game.GridElements(grid);
             if (elements == null) return null;
 
             int width = inv.GetWidth();

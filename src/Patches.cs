@@ -101,7 +101,7 @@ namespace GearManners
             // Badges only on the player's grid and the open container's grid.
             if (ui == null || (__instance != ui.m_playerGrid && __instance != ui.ContainerGrid)) return;
 
-            var elements = Game.GridElements.Invoke(__instance);
+            var elements = Game.GridElements(__instance);
             var inv = __instance.GetInventory();
             if (elements == null || inv == null) return;
 
