@@ -254,7 +254,7 @@ namespace GearManners
                 int v = int.TryParse(f[2], ns, inv, out int pv) ? pv : 0;
                 int q = int.TryParse(f[3], ns, inv, out int pq) ? pq : 0;
                 // Only slots 1 to 9 with a non-zero hash are kept.
-                if (s > 0 && s <= 9 && h != 0)
+                if (s > (int)Slot.Auto && s <= (int)Slot.Shield && h != 0)
                     into.Add(new Entry { Slot = (Slot)s, Hash = h, Variant = v, Quality = q });
             }
         }

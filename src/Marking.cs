@@ -39,7 +39,7 @@ namespace GearManners
         }
 
         public static Slot GetSlot(ItemDrop.ItemData item)
-            => Get(item, out string s) && Enum.TryParse(s, out Slot parsed) && (int)parsed >= 0 && (int)parsed <= 9
+            => Get(item, out string s) && Enum.TryParse(s, out Slot parsed) && parsed >= Slot.Auto && parsed <= Slot.Shield
                 ? parsed
                 : Slot.Auto;
 
