@@ -44,7 +44,7 @@ namespace GearManners
             _showHandItems = AccessTools.Method(typeof(Humanoid), "ShowHandItems");
             _hiddenRight = AccessTools.FieldRefAccess<Humanoid, ItemDrop.ItemData>("m_hiddenRightItem");
             _hiddenLeft = AccessTools.FieldRefAccess<Humanoid, ItemDrop.ItemData>("m_hiddenLeftItem");
-            _sinceSwing = AccessTools.FieldRefAccess<Humanoid, float>("m_lastCombatTimer");
+            _combatTimer = AccessTools.FieldRefAccess<Humanoid, float>("m_lastCombatTimer");
         }
 
         private static bool PressedSheathe()
@@ -84,10 +84,10 @@ namespace GearManners
                 // Companions do not tell a chair from the ground, so either setting lets them put
                 // gear away.
                 bool put = sleeping || Settings.PutAwayGround.Value || Settings.PutAwayChair.Value;
-                bool stow = (Game.RightItem(h) != null || Game.LeftItem(h) != null);
+                bool holding = Game.RightItem(h) != null || Game.LeftItem(h) != null;
                 // NextTry limits tries to one per second while a sitting companion still holds
                 // something.
-                if (sitting && put && stow && !h.InAttack() && now >= s.NextTry)
+                if (sitting && put && holding && !h.InAttack() && now >= s.NextTry)
                 {
                     h.HideHandItems(false, false);
                     s.WeHid = true;
@@ -97,7 +97,7 @@ namespace GearManners
                 {
                     // Draws only what this code hid, and only if the hands are still empty and
                     // something is hidden.
-                    if (s.WeHid && Settings.DrawAfter.Value && !stow && HasHidden(h) && !h.IsSwimming())
+                    if (s.WeHid && Settings.DrawAfter.Value && !holding && HasHidden(h) && !h.IsSwimming())
                         Show(h);
                     s.WeHid = false;
                 }
@@ -202,7 +202,7 @@ namespace GearManners
         private static readonly List<Humanoid> _gone = new List<Humanoid>();
         private static AccessTools.FieldRef<Humanoid, ItemDrop.ItemData> _hiddenRight;
         private static AccessTools.FieldRef<Humanoid, ItemDrop.ItemData> _hiddenLeft;
-        private static AccessTools.FieldRef<Humanoid, float> _sinceSwing;
+        private static AccessTools.FieldRef<Humanoid, float> _combatTimer;
 
         /// <summary>
         /// Parameters are matched by name: "animation" is set to true, others take their default or
@@ -249,7 +249,7 @@ namespace GearManners
 
             float wait = Settings.SheatheCalmSeconds.Value;
             if (now - s.Since < wait) return;
-            if (h.InAttack() || h.IsBlocking() || _sinceSwing(h) < wait) return;
+            if (h.InAttack() || h.IsBlocking() || _combatTimer(h) < wait) return;
             if (LocalHolster.Fighting(h, wait)) return;
             bool rightOnly;
             if (!Sheathable(h, out rightOnly)) return;
@@ -334,14 +334,14 @@ namespace GearManners
                 return Reason.Crafting;
             if (p.IsAttached())
             {
-                IDoodadController door = p.GetDoodadController();
-                if (door is ShipControlls)
+                IDoodadController controller = p.GetDoodadController();
+                if (controller is ShipControlls)
                     return Reason.Steering;
-                if (door is Sadle)
+                if (controller is Sadle)
                     return Reason.Riding;
                 // Any other controller besides a ship is treated as riding. Being attached with no
                 // controller counts as a chair.
-                if (door != null)
+                if (controller != null)
                     return Reason.Riding;
                 return Reason.Chair;
             }

@@ -89,8 +89,8 @@ namespace GearManners
             bool hide = Settings.Enabled.Value && ShouldHide(h);
             if (zdo.GetBool(HideKey, false) != hide) zdo.Set(HideKey, hide);
 
-            bool helm = Settings.Enabled.Value && Settings.HideHelmetCalm.Value && !InCombat(h);
-            if (zdo.GetBool(HelmetKey, false) != helm) zdo.Set(HelmetKey, helm);
+            bool helmetOff = Settings.Enabled.Value && Settings.HideHelmetCalm.Value && !InCombat(h);
+            if (zdo.GetBool(HelmetKey, false) != helmetOff) zdo.Set(HelmetKey, helmetOff);
         }
 
         /// <summary>
@@ -151,7 +151,7 @@ namespace GearManners
 
             // Items in hand, unmarked items, zero hashes and unholsterable kinds are left out.
             // Grid order (row, then column) decides who wins a contested slot.
-            var owned = inv.GetAllItems()
+            var worn = inv.GetAllItems()
                 .Where(i => i != right && i != left && Marking.IsWorn(i) && Game.Hash(i) != 0 &&
                             Slots.KindOf(i.m_shared) != Kind.None)
                 .OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x)
@@ -163,7 +163,7 @@ namespace GearManners
             var placed = new HashSet<ItemDrop.ItemData>();
             // First pass: explicit slots. A second item asking for a taken slot falls through to
             // the auto pass.
-            foreach (var item in owned)
+            foreach (var item in worn)
             {
                 Slot s = Marking.GetSlot(item);
                 if (s == Slot.Auto || _used.Contains(s)) continue;
@@ -174,7 +174,7 @@ namespace GearManners
 
             // Second pass: take the first free slot in the kind's auto order. An item with none
             // left is not shown.
-            foreach (var item in owned)
+            foreach (var item in worn)
             {
                 if (placed.Contains(item)) continue;
 

@@ -59,10 +59,10 @@ namespace GearManners
                 if (head_up)
                 {
                     // Lift the piece along character-up by a share of its blade length.
-                    var half = length * Mathf.Abs(t.localScale.x);
+                    var scaledLength = length * Mathf.Abs(t.localScale.x);
                     // length is in the piece's own units, so the x scale converts it to joint
                     // units. Example: length 0.4 at scale 1 gives a lift of 0.3.
-                    t.localPosition = character_up * (half * HipHeadUpLift);
+                    t.localPosition = character_up * (scaledLength * HipHeadUpLift);
                 }
             }
 
@@ -92,12 +92,12 @@ namespace GearManners
 
             var q = piece.Mount.Frame;
             // Floored so that a zero-scaled joint cannot cause a division by zero.
-            var joint   = Mathf.Max(Mathf.Abs(piece.Mount.Joint.lossyScale.x), 0.0001f);
-            var unscale = Mathf.Abs(character.lossyScale.x);
+            var jointScale     = Mathf.Max(Mathf.Abs(piece.Mount.Joint.lossyScale.x), 0.0001f);
+            var characterScale = Mathf.Abs(character.lossyScale.x);
 
             // Example: character scale 1 and joint world scale 0.01 turn a 0.1 offset into 10
             // local units, which is 0.1 in the world.
-            t.localPosition = piece.BasePos + q * pos * (unscale / joint);
+            t.localPosition = piece.BasePos + q * pos * (characterScale / jointScale);
             // Conjugating by q restates the character-frame rotation in the joint's space. Placing
             // it left of BaseRot turns the piece about the joint's axes rather than its own.
             t.localRotation = q * Quaternion.Euler(euler) * Quaternion.Inverse(q) * piece.BaseRot;

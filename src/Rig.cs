@@ -241,11 +241,11 @@ namespace GearManners
                     continue;
                 // Swaps the first Left for Right, where 4 is the length of Left. Example: xLeftY
                 // pairs with xRightY, compared without regard to case.
-                var lw = c.name.Substring(0, ci) + "Right" + c.name.Substring(ci + 4);
+                var rightName = c.name.Substring(0, ci) + "Right" + c.name.Substring(ci + 4);
                 for (int j = 0; j < bone.childCount; j++)
                 {
                     var d = bone.GetChild(j);
-                    if (!string.Equals(d.name, lw, StringComparison.OrdinalIgnoreCase))
+                    if (!string.Equals(d.name, rightName, StringComparison.OrdinalIgnoreCase))
                         continue;
                     return Vector3.Dot((c.localPosition + d.localPosition) * 0.5f, n);
                 }
