@@ -220,13 +220,10 @@ namespace GearManners
                 Mount mount = GetMount(entry.Slot);
                 if (mount == null) continue;
 
-                Kind drawn = kind;
-                Slot slot = entry.Slot;
-
                 GameObject go = Game.AttachItem(_vis, entry.Hash, entry.Variant, entry.Quality, mount.Joint);
                 if (go == null) continue;
 
-                var p = new Piece { Go = go, Hash = entry.Hash, Slot = slot, Kind = drawn, Prefab = info.PrefabName, Group = Slots.GroupFor(slot, drawn), Mount = mount };
+                var p = new Piece { Go = go, Hash = entry.Hash, Slot = entry.Slot, Kind = kind, Prefab = info.PrefabName, Group = Slots.GroupFor(entry.Slot, kind), Mount = mount };
                 Pose.SetBase(p, transform);
                 Pose.ApplyOffsets(p, transform);
                 // New pieces take on the current hide state.

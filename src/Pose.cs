@@ -171,8 +171,7 @@ namespace GearManners
             var spanDir = PowerIterate(MulSpan, span_seed);
 
             // Remove any remaining component along the blade axis, then renormalise.
-            var in_plane = Vector3.ProjectOnPlane(spanDir, major);
-            spanDir = in_plane.normalized;
+            spanDir = Vector3.ProjectOnPlane(spanDir, major).normalized;
             // Normalising a near-zero vector yields zero, and such pieces are left unposed.
             if (major.sqrMagnitude < 0.5f || spanDir.sqrMagnitude < 0.5f)
                 return false;
