@@ -1,8 +1,6 @@
 using HarmonyLib;
-using System.Linq;
 using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace GearManners
 {

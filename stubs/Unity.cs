@@ -348,14 +348,9 @@ namespace UnityEngine
     }
 }
 
-namespace UnityEngine.EventSystems
-{
-    public class UIBehaviour : MonoBehaviour { }
-}
-
 namespace UnityEngine.UI
 {
-    public class Graphic : EventSystems.UIBehaviour
+    public class Graphic : MonoBehaviour
     {
         public Color color;
         public bool raycastTarget = true;
