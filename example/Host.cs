@@ -121,15 +121,6 @@ namespace GearManners.Example
             var vis = go.AddComponent<VisEquipment>();
             vis.m_isPlayer = true;
 
-            Transform Bone(string bone, Transform parent, float x, float y, float z, float roll = 0f)
-            {
-                var t = new GameObject(bone).transform;
-                t.SetParent(parent, false);
-                t.localPosition = new Vector3(x, y, z);
-                t.localRotation = Quaternion.Euler(new Vector3(0f, 0f, roll));
-                return t;
-            }
-
             var hips = Bone("Hips", go.transform, 0f, 1f, 0f);
             Bone("LeftUpLeg", hips, -0.1f, -0.05f, 0f);
             Bone("RightUpLeg", hips, 0.1f, -0.05f, 0f);
@@ -159,6 +150,16 @@ namespace GearManners.Example
             go.transform.position = at;
             go.SetActive(true);
             return h;
+        }
+
+        /// <summary>A bone of a character's rig: a child at (x, y, z), rolled about its forward axis.</summary>
+        public static Transform Bone(string bone, Transform parent, float x, float y, float z, float roll = 0f)
+        {
+            var t = new GameObject(bone).transform;
+            t.SetParent(parent, false);
+            t.localPosition = new Vector3(x, y, z);
+            t.localRotation = Quaternion.Euler(new Vector3(0f, 0f, roll));
+            return t;
         }
 
         /// <summary>Runs the engine for the given time.</summary>

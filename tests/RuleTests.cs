@@ -91,18 +91,10 @@ namespace GearManners.Tests
             var root = new GameObject("Rig");
             root.SetActive(false);
             var vis = root.AddComponent<VisEquipment>();
-            Transform Child(string name, Transform parent, float x, float roll = 0f)
-            {
-                var t = new GameObject(name).transform;
-                t.SetParent(parent, false);
-                t.localPosition = new Vector3(x, 0f, 0f);
-                t.localRotation = Quaternion.Euler(new Vector3(0f, 0f, roll));
-                return t;
-            }
-            var bone = Child("Hips", root.transform, 0f);
-            Child("LeftLeg", bone, 0f);
-            Child("RightLeg", bone, 0.2f);
-            vis.m_backTool = Child("Tool", bone, 0.3f, 30f);
+            var bone = Example.Host.Bone("Hips", root.transform, 0f, 0f, 0f);
+            Example.Host.Bone("LeftLeg", bone, 0f, 0f, 0f);
+            Example.Host.Bone("RightLeg", bone, 0.2f, 0f, 0f);
+            vis.m_backTool = Example.Host.Bone("Tool", bone, 0.3f, 0f, 0f, 30f);
 
             Mount m = Rig.Resolve(vis, Slot.HipLeft);
             Assert.True(m.Mirrored);
